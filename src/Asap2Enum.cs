@@ -17,6 +17,7 @@ namespace DalnoBex.StdLib
 		HEX      = 0x0040,
 		FLOAT    = 0x0080,
 		STRING   = 0x0100,
+		UNKNOWN  = KEYWORD | ENUM,
 	}
 
 

@@ -17,6 +17,21 @@ namespace DalnoBex.StdLib
 	internal class Test
 	{
 		/// <summary>
+		/// Checks each A2L file named on the command line. Returns 0 only when every one parsed.
+		/// </summary>
+		static int Main(string[] args)
+		{
+			bool is_ok = (args.Length > 0);
+
+			foreach (string a2l_file_name in args)
+			{
+				is_ok = TestA2lParser(a2l_file_name) && is_ok;
+			}
+
+			return is_ok ? 0 : 1;
+		}
+
+		/// <summary>
 		/// Parses the file, then prints how many objects of each kind the model holds next to a
 		/// regex count of "/begin" keywords in the raw text. Returns false and prints only a
 		/// failure line when parsing fails.
