@@ -391,7 +391,7 @@ namespace DalnoBex.StdLib
 					uint MinDAQ = 0;
 					uint MaxDAQ = 0;
 					uint MaxEventChannel = 0;
-					byte daqMode = 0x01;
+					byte daqMode = 0x00;
 					var d = list_daq[list_daq.Count - 1];
 					if (d.Values[0].Value.Equals("DYNAMIC")) {
 						daqMode = 0x01;
