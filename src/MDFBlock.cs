@@ -126,7 +126,7 @@ namespace DalnoBex.StdLib
             try
             {
                 FileInfo info = new FileInfo(file_name);
-                Mmf = MemoryMappedFile.CreateFromFile(file_name, FileMode.Open, Path.GetFileName(file_name), info.Length);
+                Mmf = MemoryMappedFile.CreateFromFile(file_name, FileMode.Open, null, info.Length);
                 if (null != Mmf)
                 {
                     MmfView = Mmf.CreateViewAccessor(0, info.Length);
