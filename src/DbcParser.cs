@@ -13,7 +13,7 @@ namespace DalnoBex.StdLib
         const string MsgReExp = @"BO_\s+(\d+)\s+(\w+)\s*:\s*(\d+)\s+(\w+)";
         /// <summary>
         /// Group 2 captures the multiplexer marker, groups 3 to 10 the layout and scaling, 11 the
-        /// unit, 12 the first receiver and 13 the last extra receiver only.
+        /// unit, 12 the first receiver and 13 each extra receiver, one capture per receiver.
         /// </summary>
         const string SigReExp = @"SG_\s+(\w+)(\s+|\s+M|\s+m\s*\d+)\s*:\s*(\d+)\s*\|(\d+)\s*@\s*([0-1])\s*([+-])\s*\(\s*([0-9eE.-]+)\s*,\s*([0-9eE.-]+)\s*\)\s*\[\s*([0-9.-]+)\s*\|\s*([0-9.-]+)\s*\]\s*""(.*)""\s*(\w+)(\s*,\s*\w+)*";
         const string SigTypeExp = @"SIG_VALTYPE_\s+(\d+)\s+(\w+)\s*:\s*([0-3])\s*;";
@@ -106,11 +106,11 @@ namespace DalnoBex.StdLib
                         sig.Max = double.Parse(sig_match.Groups[10].Value);
                         sig.Unit = sig_match.Groups[11].Value;
                         sig.Receivers.Add(sig_match.Groups[12].Value);
-                        // Group 13 holds only the last capture of its repetition, so with three or
-                        // more receivers the middle ones are not collected.
+                        // Group 13 repeats, so its captures are joined to collect every extra
+                        // receiver.
                         if (sig_match.Groups.Count >= 14)
                         {
-                            string[] items = sig_match.Groups[13].Value.Split(',');
+                            string[] items = string.Join("", sig_match.Groups[13].Captures).Split(',');
                             if (items != null)
                             {
                                 foreach (string item in items)

@@ -292,9 +292,8 @@ namespace DalnoBex.StdLib
                     for (int i = 0; i < SignalSize; i += 8)
                     {
                         // Each output byte joins the upper bits of one input byte with the lower
-                        // bits of the next, so the buffer must hold a byte beyond the last one the
-                        // signal touches.
-                        data_bytes[i / 8] = (byte)((data[index + i / 8] >> bit_pos) | (data[index + i / 8 + 1] << (8 - bit_pos)));
+                        // bits of the next; the next byte is read only when it lies inside data.
+                        data_bytes[i / 8] = (byte)((data[index + i / 8] >> bit_pos) | ((index + i / 8 + 1 < data.Length) ? (data[index + i / 8 + 1] << (8 - bit_pos)) : 0));
                     }
                 }
                 else
@@ -306,7 +305,7 @@ namespace DalnoBex.StdLib
                     bit_pos = 7 - (newIndex % 8);
                     for (int i = 0; i < SignalSize; i += 8)
                     {
-                        data_bytes[i / 8] = (byte)((data[index - i / 8] >> bit_pos) | (data[index - i / 8 - 1] << (8 - bit_pos)));
+                        data_bytes[i / 8] = (byte)((data[index - i / 8] >> bit_pos) | ((index - i / 8 - 1 >= 0) ? (data[index - i / 8 - 1] << (8 - bit_pos)) : 0));
                     }
                 }
                 // Clears bits above the signal width in its top byte; a 12 bit signal keeps the

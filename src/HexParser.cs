@@ -423,6 +423,7 @@ namespace DalnoBex.StdLib
                         {
                             if (byte.TryParse(line.Substring(2, 2), System.Globalization.NumberStyles.HexNumber, null, out length))
                             {
+                                cksums = length;
                                 data = new byte[length];
                                 for (int i = 0; i < data.Length; i++)
                                 {
@@ -477,6 +478,32 @@ namespace DalnoBex.StdLib
                                                 good_addr = false;
                                                 error = true;
                                                 break;
+                                        }
+                                        if (good_addr)
+                                        {
+                                            // アドレスが続いていなければ、新しいセグメントを始める
+                                            if (recorded == null || addr != limit_addr)
+                                            {
+                                                if (recorded != null)
+                                                {
+                                                    Segments.Add(recorded);
+                                                }
+                                                recorded = new HexDataSegment();
+                                                recorded.Address = addr;
+                                                limit_addr = addr;
+                                            }
+                                            // アドレスとチェックサムの間のデータ
+                                            for (int i = s_type + 1; i < data.Length - 1; i++)
+                                            {
+                                                recorded.Data.Add(data[i]);
+                                            }
+                                            limit_addr += (UInt32)(data.Length - s_type - 2);
+                                        }
+                                        // レコード終了（S7, S8, S9 または最終行）
+                                        if ((s_type >= 7 || input.EndOfStream) && recorded != null)
+                                        {
+                                            Segments.Add(recorded);
+                                            recorded = null;
                                         }
                                     }
                                     else
