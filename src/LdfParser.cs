@@ -16,6 +16,7 @@ namespace DalnoBex.StdLib
         public LdfParser( )
         {
             this.TokenDict = new Dictionary<string, LdfTokenType>();
+            AddStdTokens();
         }
         /// <summary>
         /// Standardの予約語を設定する
