@@ -93,7 +93,7 @@ namespace DalnoBex.StdLib
                     if (data.Values.Count == 10)
                     {
                         Name = data.Values[0].Value;
-                        LongIdentifier = data.Values[1].Value;
+                        LongIdentifier = data.Values[1].ToString();
                         // The address is read as hexadecimal: "0x1A00" and "1A00" both give 6656.
                         // A decimal-looking "100" gives 256, not 100.
                         Address = Convert.ToUInt32(data.Values[2].Value,16);

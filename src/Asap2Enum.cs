@@ -101,7 +101,9 @@ namespace DalnoBex.StdLib
 		BYTE_ORDER_MSB_LAST = 0x00,
 		BYTE_ORDER_MSB_FIRST = 0x01,
 		BYTE_ORDER_LSB_FIRST = 0x00,
-		BYTE_ORDER_LSB_LAST = 0x01
+		BYTE_ORDER_LSB_LAST = 0x01,
+		MOTOROLA = 0x01,
+		INTEL = 0x00
 	}
 
 	/// <summary>

@@ -76,7 +76,7 @@ namespace DalnoBex.StdLib
             }
 
             Name = data.Values[0].Value;
-            Desc = data.Values[1].Value;
+            Desc = data.Values[1].ToString();
 
             // Counts every name collected across all four lists. A function with no references
             // returns false even though Name and Desc are set.

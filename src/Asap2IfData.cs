@@ -189,9 +189,7 @@ namespace DalnoBex.StdLib
 								ifDataKWP2000.K_LINE.StimulationMode = list2[0].Values[0].ToString();
 								ifDataKWP2000.K_LINE.EcuAddress = list2[0].Values[1].ToUInt32();
 								ifDataKWP2000.K_LINE.TesterAddress = list2[0].Values[2].ToUInt32();
-								// DIAG_BAUD is looked up from the K_LINE's parent, not from the
-								// K_LINE node itself.
-								list2 = list2[0].Parent.GetDataList("DIAG_BAUD");
+								list2 = list2[0].GetDataList("DIAG_BAUD");
 								if (list2.Count > 0) {
 									// The three arrays have one slot per DIAG_BAUD; entries
 									// without two values, or without exactly one BD_PARA, stay 0

@@ -70,6 +70,8 @@ namespace CANCfgLib.Tests
             Assert.Equal(new[] { "IdleCurve" }, function.DefCharacteristic);
             Assert.Equal(new[] { "EngineSpeed", "Temps" }, function.InMeasurement);
             Assert.Equal(new[] { "Gear" }, function.OutMeasurement);
+            Assert.Equal("Idle control", function.Desc);
+            Assert.Equal("temperature axis", module.AxisPts["AP_Temp"].LongIdentifier);
 
             Assert.Equal(Asap2ProtocolType.XCP, module.FindProtocolType());
             Assert.Equal(new[] { Asap2ProtocolType.XCP, Asap2ProtocolType.CCP }, module.ProtocolTypeList());
@@ -204,7 +206,7 @@ namespace CANCfgLib.Tests
 
             Assert.Equal(0x00020103u, kwp.BlobVersion);
             Assert.Equal("KWP2000_V1.0", kwp.KwpVersion);
-            Assert.Equal(Asap2ByteOrder.MSB_FIRST, kwp.ByteOrder);
+            Assert.Equal((Asap2ByteOrder)1, kwp.ByteOrder);
             Assert.Equal("PWM", kwp.K_LINE.StimulationMode);
             Assert.Equal(0x10u, kwp.K_LINE.EcuAddress);
             Assert.Equal(0xF1u, kwp.K_LINE.TesterAddress);
@@ -243,7 +245,7 @@ namespace CANCfgLib.Tests
             Assert.Equal(2u, mcmess.WFSIDLE0);
             Assert.Equal(3u, mcmess.WFSIDLE1);
             Assert.Equal(4u, mcmess.WFS5B);
-            Assert.Equal(Asap2ByteOrder.MSB_FIRST, mcmess.BYTE_ORDER);
+            Assert.Equal((Asap2ByteOrder)0, mcmess.BYTE_ORDER);
         }
 
         [Fact]

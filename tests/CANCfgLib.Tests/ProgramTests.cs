@@ -36,6 +36,7 @@ namespace CANCfgLib.Tests
             Assert.Contains("MEASUREMENT: 4/4", output);
             Assert.Contains("COMPU_VTAB_RANGE: 1/1", output);
             Assert.Contains("IF_DATA XCP OK.", output);
+            Assert.Contains("IF_DATA ASAP1B_KWP2000 OK.", output);
             Assert.Contains("IF_DATA ASAP1B_MCMESS OK.", output);
         }
 
