@@ -442,6 +442,7 @@ namespace DalnoBex.StdLib
                 while ((0 != temp) && visited.Add(temp))
                 {
                     DGBlock dg = new DGBlock();
+                    dg.IdExtension = IdExtension;
                     byte[] next = dg.ParseBlock(temp, fs, progress);
                     if (null == next)
                         break;

@@ -152,6 +152,63 @@ namespace CANCfgLib.Tests
         }
 
         [Fact]
+        public void IdExtensionFramesTheRecordsOfEveryDataGroup()
+        {
+            // ID block byte 32 = 1: each record is framed by a 2-byte record id and a 2-byte checksum
+            string dir = Directory.CreateTempSubdirectory().FullName;
+            string file = Path.Combine(dir, "ext.mdf");
+            IDBlock id = new IDBlock();
+            id.Reserved[0] = 1;
+            HDBlock hd = new HDBlock();
+            hd.Date = "14:12:2026";
+            hd.Time = "10:20:30";
+            double[][] times = { new[] { 0.001, 0.003, 0.005 }, new[] { 0.002, 0.004 } };
+            for (int g = 0; g < 2; g++)
+            {
+                DGBlock dg = new DGBlock();
+                dg.IdExtension = 1;
+                CGBlock cg = new CGBlock();
+                cg.RecordDataSize = 16;
+                cg.RecordNumber = (uint)times[g].Length;
+                cg.AddCNBlock(Channel("t", 1, 0, 64, CNBlock.SignalDataTypeT.DOUBLE));
+                cg.AddCNBlock(CanChannel("Msg" + g, 64, 0x100u + (uint)g, 1));
+                dg.AddCGBlock(cg);
+                hd.AddDGBlock(dg);
+            }
+            hd.UpdateFilePos(id.UpdateFilePos(0));
+            using (FileStream fs = new FileStream(file, FileMode.Create))
+            {
+                id.Write(null, fs, null);
+                hd.Write(null, fs, null);
+                for (int g = 0; g < 2; g++)
+                {
+                    fs.Seek(hd.DGBlocks[g].DataPosition, SeekOrigin.Begin);
+                    foreach (double t in times[g])
+                    {
+                        byte[] record = new byte[] { 0, 0 }.Concat(BitConverter.GetBytes(t)).Concat(Enumerable.Repeat((byte)(0xA0 + g), 8)).ToArray();
+                        fs.Write(record);
+                        fs.Write(BitConverter.GetBytes((ushort)record.Sum(b => b)));
+                    }
+                }
+            }
+
+            MdfFile mdf = new MdfFile();
+            Assert.True(mdf.Read(file));
+            Assert.Equal(new[] { 3, 2 }, mdf.HdBlock.DGBlocks.Select(dg => Assert.Single(dg.CgBlocks).DataPos.Count));
+            mdf.Reset();
+
+            Assert.True(ASCExporter.ExportASC(file, Path.Combine(dir, "ext.asc")));
+            Assert.Equal(new[]
+            {
+                "   0.001000 1  100             Rx   d 8 A0 A0 A0 A0 A0 A0 A0 A0",
+                "   0.002000 1  101             Rx   d 8 A1 A1 A1 A1 A1 A1 A1 A1",
+                "   0.003000 1  100             Rx   d 8 A0 A0 A0 A0 A0 A0 A0 A0",
+                "   0.004000 1  101             Rx   d 8 A1 A1 A1 A1 A1 A1 A1 A1",
+                "   0.005000 1  100             Rx   d 8 A0 A0 A0 A0 A0 A0 A0 A0",
+            }, File.ReadAllLines(Path.Combine(dir, "ext.asc")).Skip(4).SkipLast(1));
+        }
+
+        [Fact]
         public void BlockBytes()
         {
             CEBlock dim = new CEBlock();
