@@ -94,9 +94,7 @@ namespace DalnoBex.StdLib
                     {
                         Name = data.Values[0].Value;
                         LongIdentifier = data.Values[1].ToString();
-                        // The address is read as hexadecimal: "0x1A00" and "1A00" both give 6656.
-                        // A decimal-looking "100" gives 256, not 100.
-                        Address = Convert.ToUInt32(data.Values[2].Value,16);
+                        Address = data.Values[2].ToUInt32();
                         InputQuantity = data.Values[3].Value;
                         Deposit = data.Values[4].Value;
                         MaxDiff = Convert.ToDouble(data.Values[5].Value);

@@ -394,11 +394,9 @@ namespace DalnoBex.StdLib
 					if (d.Values[0].Value.Equals("DYNAMIC")) {
 						daqMode = 0x01;
 					}
-					// These DAQ counts are always read as hexadecimal text, so "10" becomes 16,
-					// and a decimal token with digits above 9 throws.
-					MaxDAQ = Convert.ToUInt32(d.Values[1].Value, 16);
-					MaxEventChannel = Convert.ToUInt32(d.Values[2].Value, 16);
-					MinDAQ = Convert.ToUInt32(d.Values[3].Value, 16);
+					MaxDAQ = d.Values[1].ToUInt32();
+					MaxEventChannel = d.Values[2].ToUInt32();
+					MinDAQ = d.Values[3].ToUInt32();
 
 					ifDataXCP.DAQ = new Asap2IfDataXCP.Daq();
 					ifDataXCP.DAQ.MinDAQ = MinDAQ;

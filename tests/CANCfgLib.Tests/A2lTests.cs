@@ -72,6 +72,7 @@ namespace CANCfgLib.Tests
             Assert.Equal(new[] { "Gear" }, function.OutMeasurement);
             Assert.Equal("Idle control", function.Desc);
             Assert.Equal("temperature axis", module.AxisPts["AP_Temp"].LongIdentifier);
+            Assert.Equal(0x9000u, module.AxisPts["AP_Temp"].Address);
 
             Assert.Equal(Asap2ProtocolType.XCP, module.FindProtocolType());
             Assert.Equal(new[] { Asap2ProtocolType.XCP, Asap2ProtocolType.CCP }, module.ProtocolTypeList());
@@ -168,7 +169,7 @@ namespace CANCfgLib.Tests
 
             Assert.Equal(new[] { "GET_COMM_MODE_INFO", "SET_MTA" }, xcp.protocolLayer.OptionalCmd);
             Assert.Equal(0, xcp.DAQ.DaqMode);
-            Assert.Equal(2u, xcp.DAQ.MaxDAQ);
+            Assert.Equal(12u, xcp.DAQ.MaxDAQ);
             Assert.Equal(2u, xcp.DAQ.MaxEventChannel);
             Asap2IfDataXCP.XcpOnCANParam can = xcp.XCP_ON_CAN;
             Assert.Equal(0x100u, can.Version);
