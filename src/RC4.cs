@@ -112,10 +112,10 @@ namespace DalnoBex.StdLib
             {
                 uint file_crc = CRC32.CalcFileCrc32(input_file_name);
 
-                FileStream fi = new FileStream(input_file_name, FileMode.Open, FileAccess.Read);
+                using FileStream fi = new FileStream(input_file_name, FileMode.Open, FileAccess.Read);
                 BinaryReader bin = new BinaryReader(fi);
 
-                FileStream fo = new FileStream(output_file_name, FileMode.Create, FileAccess.ReadWrite);
+                using FileStream fo = new FileStream(output_file_name, FileMode.Create, FileAccess.ReadWrite);
                 BinaryWriter bout = new BinaryWriter(fo);
 
                 byte[] state = new byte[ rc4_hlen + key.Length ];
@@ -158,7 +158,7 @@ namespace DalnoBex.StdLib
             bool res = false;
             try
             {
-                FileStream fi = new FileStream(input_file_name, FileMode.Open, FileAccess.Read);
+                using FileStream fi = new FileStream(input_file_name, FileMode.Open, FileAccess.Read);
                 BinaryReader bin = new BinaryReader(fi);
 
                 byte[] state = new byte[ rc4_hlen + key.Length ];
@@ -173,7 +173,7 @@ namespace DalnoBex.StdLib
                 {
                     uint crc_work = 0;
 
-                    FileStream fo = new FileStream(output_file_name, FileMode.Create, FileAccess.ReadWrite);
+                    using FileStream fo = new FileStream(output_file_name, FileMode.Create, FileAccess.ReadWrite);
                     BinaryWriter bout = new BinaryWriter(fo);
 
                     byte[] buffer = bin.ReadBytes(1024 * 4);
