@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml.Serialization;
 
 namespace DalnoBex.StdLib
@@ -65,8 +66,8 @@ namespace DalnoBex.StdLib
                 // Name comparison is ordinal and case-sensitive, so "axis_descr" is rejected.
                 if (String.Equals(data.Name, "AXIS_DESCR"))
                 {
-                    // A block with other than six values still returns true with the defaults set
-                    // above; only a wrong name or an unknown attribute returns false.
+                    // A block with other than six values, a wrong name or an unknown attribute
+                    // returns false with the defaults set above.
                     if (data.Values.Count == 6)
                     {
                         // The attribute must match one of the five names exactly; any other text
@@ -96,11 +97,15 @@ namespace DalnoBex.StdLib
                         // Convert.ToUInt32 uses the current culture and throws on "-1", "12.5" or
                         // overflow; the catch turns that into a false return.
                         MaxAxisPoints = Convert.ToUInt32(data.Values[3].Value);
-                        LowerLimit = Convert.ToDouble(data.Values[4].Value);
-                        UpperLimit = Convert.ToDouble(data.Values[5].Value);
+                        LowerLimit = Convert.ToDouble(data.Values[4].Value, CultureInfo.InvariantCulture);
+                        UpperLimit = Convert.ToDouble(data.Values[5].Value, CultureInfo.InvariantCulture);
                         // The child list is shared with the parse tree, not copied, so edits
                         // through either side are seen by both.
                         Data = data.Data;
+                    }
+                    else
+                    {
+                        return false;
                     }
                 }
                 else

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Xml.Serialization;
 
 namespace DalnoBex.StdLib
@@ -84,8 +85,7 @@ namespace DalnoBex.StdLib
                 UpperLimit = 0;
                 Data = null;
 
-                // A block with a different name falls through to the final return and yields true
-                // with all fields at their defaults.
+                // A block with a different name returns false with all fields at their defaults.
                 if (String.Equals(data.Name, "AXIS_PTS"))
                 {
                     // Ten values are expected, in the order name, description, address, input
@@ -97,11 +97,11 @@ namespace DalnoBex.StdLib
                         Address = data.Values[2].ToUInt32();
                         InputQuantity = data.Values[3].Value;
                         Deposit = data.Values[4].Value;
-                        MaxDiff = Convert.ToDouble(data.Values[5].Value);
+                        MaxDiff = Convert.ToDouble(data.Values[5].Value, CultureInfo.InvariantCulture);
                         Conversion = data.Values[6].Value;
                         MaxAxisPoints = Convert.ToUInt32(data.Values[7].Value);
-                        LowerLimit = Convert.ToDouble(data.Values[8].Value);
-                        UpperLimit = Convert.ToDouble(data.Values[9].Value);
+                        LowerLimit = Convert.ToDouble(data.Values[8].Value, CultureInfo.InvariantCulture);
+                        UpperLimit = Convert.ToDouble(data.Values[9].Value, CultureInfo.InvariantCulture);
                         // Data refers to the same child list as the parse tree; nothing is copied.
                         Data = data.Data;
                     }
@@ -109,6 +109,10 @@ namespace DalnoBex.StdLib
                     {
                         return false;
                     }
+                }
+                else
+                {
+                    return false;
                 }
             }
             catch { return false; }

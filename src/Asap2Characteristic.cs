@@ -40,8 +40,7 @@ namespace DalnoBex.StdLib
         // FORMAT, AXIS_DESCR, EXTENDED_LIMITS, READ_ONLY,IDENTIFIT etc
         public List<Asap2Data> Data;
         /// <summary>
-        /// Set by TryParse when a READ_ONLY child is present. TryParse never clears it, so a reused
-        /// object keeps true from an earlier parse.
+        /// Set by TryParse when a READ_ONLY child is present; TryParse clears it first.
         /// </summary>
         public bool ReadOnly;
 
@@ -78,9 +77,9 @@ namespace DalnoBex.StdLib
             Maxdiff = 0;
             Conversion = "";
             LowerLimit = 0;
-            // Data and ReadOnly are not reset here, so a failed parse can leave both from a
-            // previous call.
             UpperLimit = 0;
+            Data = null;
+            ReadOnly = false;
 
             if (String.Equals(data.Name,"CHARACTERISTIC"))
             {
@@ -91,10 +90,8 @@ namespace DalnoBex.StdLib
                     result = true;
                     Name = data.Values[0].ToString();
                     LongIdentifier = data.Values[1].ToString();
-                    // Enum.Parse throws on an unknown type name; there is no catch, so the
-                    // exception reaches the caller.
-                    Type = (Asap2DataType)(Enum.Parse(typeof(Asap2DataType),
-                        data.Values[2].ToString()));
+                    // An unknown type name makes the result false.
+                    result = Enum.TryParse<Asap2DataType>(data.Values[2].ToString(), out Type);
                     Address = data.Values[3].ToUInt32();
                     Deposit = data.Values[4].ToString();
                     Maxdiff = data.Values[5].ToDouble();

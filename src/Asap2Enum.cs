@@ -265,9 +265,9 @@ namespace DalnoBex.StdLib
 		MAP,
 
 		/// <summary>
-		/// Intel: c; Motorola: c
+		/// Intel: c3; Motorola: c3
 		/// </summary>
-		[XmlEnum(Name = "c")]
+		[XmlEnum(Name = "c3")]
 		CUBOID,
 
 		/// <summary>

@@ -616,8 +616,8 @@ namespace DalnoBex.StdLib
 		}
 
 		/// <summary>
-		/// Maps the interface name to its result type. "XCPplus" reaches no branch here, although
-		/// GetIfDataXCP accepts it; unknown names give a null type and data.
+		/// Maps the interface name to its result type; "XCPplus" is read as XCP, as GetIfDataXCP
+		/// accepts it. Unknown names give a null type and data.
 		/// </summary>
 		public object GetIfData(out Type if_type)
 		{
@@ -631,7 +631,7 @@ namespace DalnoBex.StdLib
 			} else if (this.Name.Equals("ASAP1B_DIAGNOSTIC_SERVICES")) {
 				if_type = typeof(Asap2IfDataUDS);
 				data = GetIfDataUDS();
-			} else if (this.Name.Equals("XCP")) {
+			} else if (this.Name.Equals("XCP") || this.Name.Equals("XCPplus")) {
 				if_type = typeof(Asap2IfDataXCP);
 				data = GetIfDataXCP();
 			} else if (this.Name.Equals("VISION")) {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using DalnoBex.StdLib.A2lParser;
 
@@ -36,7 +37,7 @@ namespace DalnoBex.StdLib
 			catch (System.Exception e)
 			{
 				System.Diagnostics.Trace.WriteLine(e.ToString());
-				str_to_parse = "";
+				return null;
 			}
 			return ParseString(str_to_parse);
 		}
@@ -82,8 +83,9 @@ namespace DalnoBex.StdLib
 			StringDictionary.Clear();
 
 			//reset temp vars
-			ReplaceStrIndex = 0;
+			ReplaceStrIndex = -1;
 			ReplaceStrKey = null;
+			A2ML = "";
 
 			// The standard tokens go in first. AddToken keeps the first entry for a name, so extra
 			// tokens and A2ML names cannot replace a standard keyword or enum. They can only add
@@ -99,7 +101,9 @@ namespace DalnoBex.StdLib
 			//parse the default A2ML block
 			ParseA2MlBlock(A2lParser.Asap2Resource.DefaultA2ML);
 
-			//remove A2ML blocks
+			//parse and remove A2ML blocks
+			foreach (Match m in A2MlBlockRe.Matches(str))
+				ParseA2MlBlock(m.Groups[1].Value);
 			str = A2MlBlockRe.Replace(str, " ");
 
 			//get all strings
@@ -700,7 +704,7 @@ namespace DalnoBex.StdLib
             float val = 0;
             try
             {
-                val = (float)Convert.ToDouble(Value);
+                val = (float)Convert.ToDouble(Value, CultureInfo.InvariantCulture);
             }
             catch
             {
@@ -714,7 +718,7 @@ namespace DalnoBex.StdLib
             double val = 0;
             try
             {
-                val = Convert.ToDouble(Value);
+                val = Convert.ToDouble(Value, CultureInfo.InvariantCulture);
             }
             catch
             {
@@ -766,16 +770,10 @@ namespace DalnoBex.StdLib
             if (Type == TokenType.STRING)
             {
                 // This strips the enclosing quotes and then undoes backslash escapes and doubled
-                // quotes. Because the replacements run in sequence, "\\\\n" first becomes "\\n"
-                // and then a newline.
+                // quotes in one pass, so "\\\\n" becomes a backslash and an n.
                 str = Value.Trim().Substring(1, Value.Length - 2);
-                str = str.Replace("\\\\", "\\");
-                str = str.Replace("\\\'", "\'");
-                str = str.Replace("\\\"", "\"");
-                str = str.Replace("\\n", "\n");
-                str = str.Replace("\\r", "\r");
-                str = str.Replace("\"\"", "\"");
-                str = str.Replace("\\t", "\t");
+                str = Regex.Replace(str, @"\\[\\'""nrt]|""""", m => m.Value == "\"\"" ? "\"" :
+                    m.Value[1] == 'n' ? "\n" : m.Value[1] == 'r' ? "\r" : m.Value[1] == 't' ? "\t" : m.Value.Substring(1));
             }
             else
             {

@@ -502,6 +502,7 @@ namespace DalnoBex.StdLib
         }
     }
 
+    [Serializable]
     public class Asap2RecordLayout
     {
         public string Name;
@@ -643,7 +644,7 @@ namespace DalnoBex.StdLib
                 {
                     for (int i = 0; i < ElementSize * 8; i++)
                     {
-                        if ((BIT_MASK & (Int64)(1 << i)) != 0)
+                        if ((BIT_MASK & (Int64)(1L << i)) != 0)
                         {
                             rtn = rtn + 1;
                         }

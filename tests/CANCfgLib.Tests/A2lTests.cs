@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
 using System.Linq;
+using System.Xml.Serialization;
 using DalnoBex.StdLib;
 using Xunit;
 
@@ -76,6 +79,26 @@ namespace CANCfgLib.Tests
 
             Assert.Equal(Asap2ProtocolType.XCP, module.FindProtocolType());
             Assert.Equal(new[] { Asap2ProtocolType.XCP, Asap2ProtocolType.CCP }, module.ProtocolTypeList());
+
+            XmlSerializer xml = new XmlSerializer(typeof(Asap2DataType));
+            StringWriter writer = new StringWriter();
+            xml.Serialize(writer, Asap2DataType.CUBOID);
+            Assert.Equal(Asap2DataType.CUBOID, xml.Deserialize(new StringReader(writer.ToString())));
+        }
+
+        [Fact]
+        public void ModelReadsDecimalPointsWhateverTheCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                Assert.Equal(new[] { 0.25, 0 }, ParseEngine().CompuMethods["CM_Linear"].COEFFS_LINEAR);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]
@@ -107,6 +130,7 @@ namespace CANCfgLib.Tests
             Assert.Equal(-40, axis.LowerLimit);
             Assert.Equal(215, axis.UpperLimit);
             Assert.False(axis.TryParse(data.Single(d => d.Name == "READ_ONLY")));
+            Assert.False(new Asap2AxisPts().TryParse(data.Single(d => d.Name == "AXIS_DESCR")));
         }
 
         [Fact]
@@ -268,6 +292,12 @@ namespace CANCfgLib.Tests
             Assert.Equal(typeof(Asap2IfDataCCP), type);
             Assert.IsType<Asap2IfDataUDS>(module.IFData["ASAP1B_DIAGNOSTIC_SERVICES"].GetIfData(out type));
             Assert.Equal(typeof(Asap2IfDataUDS), type);
+
+            Asap2DataModel model = new Asap2DataModel();
+            model.ParseString("/begin PROJECT P \"\" /begin MODULE M \"\" /begin IF_DATA XCPplus"
+                + " /begin XCP_ON_CAN 0x0100 BAUDRATE 500000 /end XCP_ON_CAN /end IF_DATA /end MODULE /end PROJECT");
+            Assert.Equal(500000u, Assert.IsType<Asap2IfDataXCP>(model.Project.Modules[0].IFData["XCPplus"].GetIfData(out type)).XCP_ON_CAN.BAUDRATE);
+            Assert.Equal(typeof(Asap2IfDataXCP), type);
         }
     }
 }
