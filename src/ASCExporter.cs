@@ -26,15 +26,15 @@ namespace DalnoBex.StdLib
                 if (result)
                 {
                     result = false;
-                    FileStream output = new FileStream(asc_file, FileMode.Create, FileAccess.Write, FileShare.Read);
-                    FileStream input = new FileStream(mdf_file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+                    using FileStream output = new FileStream(asc_file, FileMode.Create, FileAccess.Write, FileShare.Read);
+                    using FileStream input = new FileStream(mdf_file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     List<KeyValuePair<double, string>> frames = new List<KeyValuePair<double, string>>();
 
                     foreach (var dg in rd.HdBlock.DGBlocks)
                     {
                         // Each record starts with its record id, if any
                         int id_size = 0;
-                        if (dg.IdExtension == 1)
+                        if ((dg.IdExtension == 1) || (dg.IdExtension == 2))
                             id_size = 2;
                         else if ((dg.RecordIDsNumber == 1) || (dg.RecordIDsNumber == 2))
                             id_size = 1;

@@ -298,7 +298,7 @@ namespace DalnoBex.StdLib
             Array.Copy(BitConverter.GetBytes(MaxPhyValue), 0, data_byte, 14, 8);
             if (Unit != null)
             {
-                Encoding.ASCII.GetBytes(Unit, 0, Unit.Length, data_byte, 22);
+                Encoding.ASCII.GetBytes(Unit, 0, Math.Min(Unit.Length, 19), data_byte, 22);
             }
             else
             {

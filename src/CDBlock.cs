@@ -111,6 +111,17 @@ namespace DalnoBex.StdLib
             Array.Clear(data_byte, 0, data_byte.Length);
             Encoding.ASCII.GetBytes(BlockType, 0, 2, data_byte, 0);
             Array.Copy(BitConverter.GetBytes(BlockSize), 0, data_byte, 2, 2);
+            Array.Copy(BitConverter.GetBytes(CDType), 0, data_byte, 4, 2);
+            if (Dep != null)
+            {
+                Array.Copy(BitConverter.GetBytes((UInt16)Dep.Length), 0, data_byte, 6, 2);
+                for (int i = 0; i < Dep.Length; i++)
+                {
+                    Array.Copy(BitConverter.GetBytes(Dep[i].DgBlock.FilePos), 0, data_byte, 8 + 12 * i, 4);
+                    Array.Copy(BitConverter.GetBytes(Dep[i].CgBlock.FilePos), 0, data_byte, 12 + 12 * i, 4);
+                    Array.Copy(BitConverter.GetBytes(Dep[i].CnBlock.FilePos), 0, data_byte, 16 + 12 * i, 4);
+                }
+            }
             return data_byte;
         }
     }

@@ -264,8 +264,11 @@ namespace DalnoBex.StdLib
             }
 
             Array.Copy(BitConverter.GetBytes(ChannelType), 0, data_byte, 24, 2);
-            Encoding.ASCII.GetBytes(SignalName, 0, SignalName.Length, data_byte, 26);
-            Encoding.ASCII.GetBytes(SignalDesc, 0, SignalDesc.Length, data_byte, 58);
+            // Name and description keep a terminating zero inside their 32 and 128 byte fields
+            if (SignalName != null)
+                Encoding.ASCII.GetBytes(SignalName, 0, Math.Min(SignalName.Length, 31), data_byte, 26);
+            if (SignalDesc != null)
+                Encoding.ASCII.GetBytes(SignalDesc, 0, Math.Min(SignalDesc.Length, 127), data_byte, 58);
             Array.Copy(BitConverter.GetBytes(StartOffsetInBit), 0, data_byte,        186, 2);
             Array.Copy(BitConverter.GetBytes(NumberOfBits), 0, data_byte, 188, 2);
             Array.Copy(BitConverter.GetBytes((UInt16)SignalDataType), 0, data_byte, 190, 2);
@@ -339,8 +342,8 @@ namespace DalnoBex.StdLib
                 }
 
                 ChannelType = BitConverter.ToUInt16(buffer, 24);
-                SignalName = Encoding.ASCII.GetString(buffer, 26, 32);
-                SignalDesc = Encoding.ASCII.GetString(buffer, 58, 128);
+                SignalName = Encoding.ASCII.GetString(buffer, 26, 32).TrimEnd('\0');
+                SignalDesc = Encoding.ASCII.GetString(buffer, 58, 128).TrimEnd('\0');
                 StartOffsetInBit = BitConverter.ToUInt16(buffer, 186);
                 NumberOfBits = BitConverter.ToUInt16(buffer, 188);
                 SignalDataType = (SignalDataTypeT)BitConverter.ToUInt16(buffer, 190);

@@ -148,6 +148,7 @@ namespace DalnoBex.StdLib
             catch (Exception e)
             {
                 Trace.WriteLine(e.ToString());
+                throw;
             }
 
             return n;
@@ -262,13 +263,13 @@ namespace DalnoBex.StdLib
                         if (null != cg)
                         {
                             result = true;
-                            if (cg.RecordDataSize + 1 + tempPos - pos <= len)
+                            if (cg.RecordDataSize + 2 + tempPos - pos <= len)
                             {
                                 cg.DataPos.Add(tempPos);
                                 if (progress != null)
                                     progress(tempPos - pos, len);
                             }
-                            tempPos += 1 + (UInt32)cg.RecordDataSize;
+                            tempPos += 2 + (UInt32)cg.RecordDataSize;
                             if (progress != null)
                                 progress(tempPos - pos, len);
                         }
@@ -292,7 +293,7 @@ namespace DalnoBex.StdLib
                                 ushort len2 = cg.RecordDataSize;
 
                                 UInt32 j = 0;
-                                while (j < len)
+                                while ((0 != len2) && (j + len2 <= len))
                                 {
                                     AddDataPos(j + pos);
                                     if (progress != null)
@@ -484,8 +485,9 @@ namespace DalnoBex.StdLib
                 DataPosition = BitConverter.ToUInt32(buffer, 16);
                 RecordIDsNumber = BitConverter.ToUInt16(buffer, 22);
 
-                // Read data
-                ParseData(fs, GetRecordDataSize(), progress);
+                // Read data; a group without record data has none to read
+                if (0 != GetRecordDataSize())
+                    ParseData(fs, GetRecordDataSize(), progress);
             }
             return buffer;
         }

@@ -113,13 +113,13 @@ namespace DalnoBex.StdLib
             // Time
             Encoding.ASCII.GetBytes(Time, 0, 8, temp, 28);
             // Author
-            Encoding.ASCII.GetBytes(Author, 0, Author.Length, temp, 36);
+            Encoding.ASCII.GetBytes(Author, 0, Math.Min(Author.Length, 32), temp, 36);
             // Orgnization
-            Encoding.ASCII.GetBytes(Orgnization, 0, Orgnization.Length, temp, 68);
+            Encoding.ASCII.GetBytes(Orgnization, 0, Math.Min(Orgnization.Length, 32), temp, 68);
             // Project
-            Encoding.ASCII.GetBytes(Project, 0, Project.Length, temp, 100);
+            Encoding.ASCII.GetBytes(Project, 0, Math.Min(Project.Length, 32), temp, 100);
             // Subject
-            Encoding.ASCII.GetBytes(Subject, 0, Subject.Length, temp, 132);
+            Encoding.ASCII.GetBytes(Subject, 0, Math.Min(Subject.Length, 32), temp, 132);
             // TimeStamp
             Array.Copy(BitConverter.GetBytes(TimeStamp), 0, temp, 164, 8);
             // UTCTimeOffset
@@ -127,7 +127,7 @@ namespace DalnoBex.StdLib
             // TimeQualityClass
             Array.Copy(BitConverter.GetBytes(TimeQualityClass), 0, temp, 174, 2);
             // TimerIdentification
-            Encoding.ASCII.GetBytes(TimerIdentification, 0, TimerIdentification.Length, temp, 176);
+            Encoding.ASCII.GetBytes(TimerIdentification, 0, Math.Min(TimerIdentification.Length, 32), temp, 176);
 
             return temp;
         }

@@ -210,7 +210,7 @@ namespace DalnoBex.StdLib
 
             try
             {
-                fs = new FileStream(output_file_name, FileMode.OpenOrCreate, FileAccess.Write, FileShare.Read);
+                fs = new FileStream(output_file_name, FileMode.Create, FileAccess.Write, FileShare.Read);
                 if (null != fs)
                 {
                     result = true;
@@ -275,6 +275,17 @@ namespace DalnoBex.StdLib
             Data = null;
         }
 
+        public override byte[] Parse(uint pos, MemoryMappedViewAccessor fs, MdfProgressCallback progress)
+        {
+            byte[] buffer = base.Parse(pos, fs, progress);
+            if (null != buffer)
+            {
+                Data = new byte[buffer.Length - 4];
+                Array.Copy(buffer, 4, Data, 0, Data.Length);
+            }
+            return buffer;
+        }
+
         public override byte[] GetBytes()
         {
             byte[] temp = new byte[BlockSize];
@@ -283,6 +294,9 @@ namespace DalnoBex.StdLib
             Encoding.ASCII.GetBytes(this.BlockType, 0, 2, temp, 0);
             // Block size
             Array.Copy(BitConverter.GetBytes(BlockSize), 0, temp, 2, 2);
+            // Program data
+            if (Data != null)
+                Array.Copy(Data, 0, temp, 4, Data.Length);
 
             return temp;
         }

@@ -60,8 +60,8 @@ namespace DalnoBex.StdLib
 		}
 
 		/// <summary>
-		/// The text is read as ASCII from offset 4 to the end of the block, so a trailing zero byte
-		/// stays in Text.
+		/// The text is read as ASCII from offset 4 to the end of the block, without its trailing
+		/// zero bytes.
 		/// </summary>
 		public override byte[] Parse(uint pos, MemoryMappedViewAccessor fs, MdfProgressCallback progress)
 		{
@@ -69,7 +69,7 @@ namespace DalnoBex.StdLib
 			byte[] buffer = base.Parse(pos, fs, progress);
 			if(buffer != null)
 			{
-				Text = System.Text.Encoding.ASCII.GetString(buffer, 4, buffer.Length - 4);
+				Text = System.Text.Encoding.ASCII.GetString(buffer, 4, buffer.Length - 4).TrimEnd('\0');
 			}
 			return buffer;
 		}

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using DalnoBex.StdLib;
 using Xunit;
 
@@ -30,6 +31,16 @@ namespace CANCfgLib.Tests
             return cn;
         }
 
+        private static void WriteBlocks(string file, IDBlock id, HDBlock hd)
+        {
+            hd.UpdateFilePos(id.UpdateFilePos(0));
+            using (FileStream fs = new FileStream(file, FileMode.Create))
+            {
+                id.Write(null, fs, null);
+                hd.Write(null, fs, null);
+            }
+        }
+
         /// <summary>
         /// Writes an unsorted MDF file: one data group with 1-byte record ids and two channel
         /// groups. Group 1 is CAN 0x123 on channel 1 with its time in ms (UINT through a LINEAR
@@ -42,6 +53,9 @@ namespace CANCfgLib.Tests
             HDBlock hd = new HDBlock();
             hd.Date = "14:12:2026";
             hd.Time = "10:20:30";
+            hd.ProgramBlock = new PRBlock();
+            hd.ProgramBlock.BlockSize = 8;
+            hd.ProgramBlock.Data = new byte[] { 1, 2, 3, 4 };
             DGBlock dg = new DGBlock();
             dg.RecordIDsNumber = 1;
             hd.AddDGBlock(dg);
@@ -115,6 +129,7 @@ namespace CANCfgLib.Tests
             WriteMdf(Path.Combine(dir, "test.mdf"), out records);
             MdfFile mdf = new MdfFile();
             Assert.True(mdf.Read(Path.Combine(dir, "test.mdf")));
+            File.WriteAllBytes(sorted, new byte[100000]);
 
             Assert.True(mdf.Sort(sorted));
             Assert.True(mdf.Read(sorted));
@@ -124,6 +139,8 @@ namespace CANCfgLib.Tests
             byte[] bytes = File.ReadAllBytes(sorted);
             Assert.Equal(new[] { records[0], records[2] }, cg1.DataPos.Select(p => bytes[(int)p..((int)p + 13)]));
             Assert.Equal(records[1], bytes[(int)cg2.DataPos[0]..((int)cg2.DataPos[0] + 17)]);
+            Assert.Equal(cg2.DataPos[0] + 17, (uint)bytes.Length);
+            Assert.Equal(new byte[] { 1, 2, 3, 4 }, mdf.HdBlock.ProgramBlock.Data);
             mdf.Reset();
         }
 
@@ -209,6 +226,105 @@ namespace CANCfgLib.Tests
         }
 
         [Fact]
+        public void IdExtension2ReadsTwoByteRecordIds()
+        {
+            // ID block byte 32 = 2: each record starts with its 2-byte record id
+            string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "ext2.mdf");
+            IDBlock id = new IDBlock();
+            id.Reserved[0] = 2;
+            HDBlock hd = new HDBlock();
+            DGBlock dg = new DGBlock();
+            dg.RecordIDsNumber = 2;
+            for (ushort g = 1; g <= 2; g++)
+            {
+                CGBlock cg = new CGBlock();
+                cg.RecordId = g;
+                cg.RecordDataSize = 4;
+                cg.RecordNumber = 3u - g;
+                cg.AddCNBlock(Channel("v", 0, 0, 32, CNBlock.SignalDataTypeT.UINT));
+                dg.AddCGBlock(cg);
+            }
+            hd.AddDGBlock(dg);
+            WriteBlocks(file, id, hd);
+            using (FileStream fs = new FileStream(file, FileMode.Open))
+            {
+                fs.Seek(dg.DataPosition, SeekOrigin.Begin);
+                fs.Write(new byte[] { 1, 0, 0x11, 0x12, 0x13, 0x14, 2, 0, 0x21, 0x22, 0x23, 0x24, 1, 0, 0x31, 0x32, 0x33, 0x34 });
+            }
+
+            MdfFile mdf = new MdfFile();
+            Assert.True(mdf.Read(file));
+            DGBlock back = Assert.Single(mdf.HdBlock.DGBlocks);
+            Assert.Equal(new[] { dg.DataPosition, dg.DataPosition + 12 }, back.CgBlocks[0].DataPos);
+            Assert.Equal(new[] { dg.DataPosition + 6 }, back.CgBlocks[1].DataPos);
+            mdf.Reset();
+        }
+
+        [Fact]
+        public void GroupsWithoutRecordDataReadNoRecords()
+        {
+            // Group 1 has no records and group 2 records of no bytes; group 3 has one record
+            string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "empty.mdf");
+            IDBlock id = new IDBlock();
+            HDBlock hd = new HDBlock();
+            ushort[] sizes = { 8, 0, 8 };
+            uint[] numbers = { 0, 2, 1 };
+            for (int g = 0; g < 3; g++)
+            {
+                DGBlock dg = new DGBlock();
+                CGBlock cg = new CGBlock();
+                cg.RecordDataSize = sizes[g];
+                cg.RecordNumber = numbers[g];
+                cg.AddCNBlock(Channel("t", 1, 0, 64, CNBlock.SignalDataTypeT.DOUBLE));
+                dg.AddCGBlock(cg);
+                hd.AddDGBlock(dg);
+            }
+            WriteBlocks(file, id, hd);
+            using (FileStream fs = new FileStream(file, FileMode.Append))
+            {
+                fs.Write(BitConverter.GetBytes(0.5));
+            }
+
+            MdfFile mdf = new MdfFile();
+            Assert.True(Task.Run(() => mdf.Read(file)).Wait(20000));
+            Assert.Equal(new[] { 0, 0, 1 }, mdf.HdBlock.DGBlocks.Select(dg => dg.CgBlocks[0].DataPos.Count));
+            Assert.Equal(numbers, mdf.HdBlock.DGBlocks.Select(dg => dg.CgBlocks[0].RecordNumber));
+            mdf.Reset();
+        }
+
+        [Fact]
+        public void DependencyBlockKeepsItsTypeAndLinks()
+        {
+            string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "cd.mdf");
+            IDBlock id = new IDBlock();
+            HDBlock hd = new HDBlock();
+            CNBlock[] channels = { Channel("a", 0, 0, 8, CNBlock.SignalDataTypeT.UINT), Channel("b", 0, 0, 8, CNBlock.SignalDataTypeT.UINT) };
+            foreach (CNBlock cn in channels)
+            {
+                DGBlock dg = new DGBlock();
+                CGBlock cg = new CGBlock();
+                cg.RecordDataSize = 1;
+                cg.AddCNBlock(cn);
+                dg.AddCGBlock(cg);
+                hd.AddDGBlock(dg);
+            }
+            CDBlock cd = new CDBlock();
+            cd.CDType = 1;
+            cd.BlockSize = 20;
+            cd.Dep = new[] { new SigDependency { DgBlock = hd.DGBlocks[1], CgBlock = hd.DGBlocks[1].CgBlocks[0], CnBlock = channels[1] } };
+            channels[0].Dependency = cd;
+            WriteBlocks(file, id, hd);
+
+            MdfFile mdf = new MdfFile();
+            Assert.True(mdf.Read(file));
+            CDBlock back = mdf.HdBlock.DGBlocks[0].CgBlocks[0].CnBlocks[0].Dependency;
+            Assert.Equal(1, back.CDType);
+            Assert.Equal(channels[1].FilePos, Assert.Single(back.Dep).CnBlock.FilePos);
+            Assert.Equal(File.ReadAllBytes(file)[(int)cd.FilePos..(int)(cd.FilePos + 20)], back.GetBytes());
+            mdf.Reset();
+        }
+
+        [Fact]
         public void BlockBytes()
         {
             CEBlock dim = new CEBlock();
@@ -228,6 +344,25 @@ namespace CANCfgLib.Tests
             CCBlock wrong = new CCBlock(CCBlock.ConvsionType.LINEAR, new double[] { 1 }, "V");
             Assert.Equal(CCBlock.ConvsionType.IDENTICAL, wrong.ConvType);
             Assert.Equal(46, wrong.GetBytes().Length);
+
+            CNBlock cn = new CNBlock();
+            cn.SignalName = new string('N', 40);
+            cn.StartOffsetInBit = 0x1234;
+            bytes = cn.GetBytes();
+            Assert.Equal(new string('N', 31) + "\0", Encoding.ASCII.GetString(bytes, 26, 32));
+            Assert.Equal(0, bytes[58]);
+            cn.SignalName = null;
+            cn.SignalDesc = new string('D', 130);
+            bytes = cn.GetBytes();
+            Assert.Equal(0, bytes[185]);
+            Assert.Equal(0x1234, BitConverter.ToUInt16(bytes, 186));
+
+            HDBlock hd = new HDBlock();
+            hd.Author = new string('A', 40);
+            hd.TimerIdentification = new string('T', 40);
+            bytes = hd.GetBytes();
+            Assert.Equal(208, bytes.Length);
+            Assert.Equal("Orgnization", Encoding.ASCII.GetString(bytes, 68, 11));
         }
     }
 }
