@@ -4,6 +4,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.IO;
 using System.Diagnostics;
+using System.Globalization;
 
 namespace DalnoBex.StdLib
 {
@@ -15,7 +16,7 @@ namespace DalnoBex.StdLib
         /// Group 2 captures the multiplexer marker, groups 3 to 10 the layout and scaling, 11 the
         /// unit, 12 the first receiver and 13 each extra receiver, one capture per receiver.
         /// </summary>
-        const string SigReExp = @"SG_\s+(\w+)(\s+|\s+M|\s+m\s*\d+)\s*:\s*(\d+)\s*\|(\d+)\s*@\s*([0-1])\s*([+-])\s*\(\s*([0-9eE.-]+)\s*,\s*([0-9eE.-]+)\s*\)\s*\[\s*([0-9.-]+)\s*\|\s*([0-9.-]+)\s*\]\s*""(.*)""\s*(\w+)(\s*,\s*\w+)*";
+        const string SigReExp = @"SG_\s+(\w+)(\s+|\s+M|\s+m\s*\d+)\s*:\s*(\d+)\s*\|(\d+)\s*@\s*([0-1])\s*([+-])\s*\(\s*([0-9eE.+-]+)\s*,\s*([0-9eE.+-]+)\s*\)\s*\[\s*([0-9eE.+-]+)\s*\|\s*([0-9eE.+-]+)\s*\]\s*""(.*)""\s*(\w+)(\s*,\s*\w+)*";
         const string SigTypeExp = @"SIG_VALTYPE_\s+(\d+)\s+(\w+)\s*:\s*([0-3])\s*;";
         const string ValTabExp = @"VAL_\s+(\d+)\s+(\w+)((\s+[0-9-]+\s+""\w+"")+)\s*;";
         const string CmSgReExp = @"CM_\s+SG_\s+(\d+)\s+(\w+)\s+""(.*?)""\s*;";
@@ -67,9 +68,8 @@ namespace DalnoBex.StdLib
                         DbcSignal sig = new DbcSignal();
                         sig.Name = sig_match.Groups[1].Value;
                         string multiplexer_str = sig_match.Groups[2].Value.Trim();
-                        // Zero means plain signal, -1 the multiplexer switch, and a positive value
-                        // the multiplexed index; an "m0" signal therefore reads back as 0, the
-                        // same as a plain signal.
+                        // Zero means plain signal, -1 the multiplexer switch, and a value marked
+                        // IsMultiplexed the multiplexed index, so "m0" reads back as 0 and marked.
                         if (string.IsNullOrWhiteSpace(multiplexer_str))
                         {
                             sig.Multiplexer = 0;
@@ -81,6 +81,7 @@ namespace DalnoBex.StdLib
                         else if (multiplexer_str.StartsWith("m"))
                         {
                             sig.Multiplexer = int.Parse(multiplexer_str.Substring(1).Trim());
+                            sig.IsMultiplexed = true;
                         }
                         else
                         {
@@ -98,12 +99,11 @@ namespace DalnoBex.StdLib
                         {
                             sig.ValueType = DbcSignal.ValueTypeT.SIGNED_INT;
                         }
-                        // double.Parse uses the current culture, so a comma-decimal culture can
-                        // misread the dot notation in the file.
-                        sig.Factor = double.Parse(sig_match.Groups[7].Value);
-                        sig.Offset = double.Parse(sig_match.Groups[8].Value);
-                        sig.Min = double.Parse(sig_match.Groups[9].Value);
-                        sig.Max = double.Parse(sig_match.Groups[10].Value);
+                        // Numbers are read with the invariant culture, as the file writes them.
+                        sig.Factor = double.Parse(sig_match.Groups[7].Value, CultureInfo.InvariantCulture);
+                        sig.Offset = double.Parse(sig_match.Groups[8].Value, CultureInfo.InvariantCulture);
+                        sig.Min = double.Parse(sig_match.Groups[9].Value, CultureInfo.InvariantCulture);
+                        sig.Max = double.Parse(sig_match.Groups[10].Value, CultureInfo.InvariantCulture);
                         sig.Unit = sig_match.Groups[11].Value;
                         sig.Receivers.Add(sig_match.Groups[12].Value);
                         // Group 13 repeats, so its captures are joined to collect every extra
@@ -323,13 +323,13 @@ namespace DalnoBex.StdLib
                         foreach (DbcSignal sig in msg.Signals)
                         {
                             string multiplexer_str;
-                            // Inverse of the parse mapping: negative writes M, zero nothing,
-                            // positive mN.
+                            // Inverse of the parse mapping: negative writes M, zero not marked
+                            // IsMultiplexed nothing, else mN.
                             if (sig.Multiplexer < 0)
                             {
                                 multiplexer_str = "M";
                             }
-                            else if (sig.Multiplexer == 0)
+                            else if ((sig.Multiplexer == 0) && !sig.IsMultiplexed)
                             {
                                 multiplexer_str = "";
                             }
@@ -348,12 +348,17 @@ namespace DalnoBex.StdLib
                             {
                                 value_type_str = "-";
                             }
-                            // Factor, offset and limits are formatted with the current culture,
-                            // which must use a dot decimal separator for the file to parse back.
-                            sb_body.AppendFormat(" SG_ {0} {1} : {2}|{3}@{4}{5} ({6},{7}) [{8}|{9}] \"{10}\" ",
+                            // Factor, offset and limits are formatted with the invariant culture,
+                            // so the file parses back whatever the current culture.
+                            sb_body.AppendFormat(CultureInfo.InvariantCulture, " SG_ {0} {1} : {2}|{3}@{4}{5} ({6},{7}) [{8}|{9}] \"{10}\" ",
                                 sig.Name, multiplexer_str, sig.StartBit, sig.SignalSize, (int) sig.ByteOrder,
                                 value_type_str, sig.Factor, sig.Offset,
                                 sig.Min, sig.Max, sig.Unit);
+                            // A signal without receivers names the placeholder node.
+                            if (sig.Receivers.Count == 0)
+                            {
+                                sb_body.Append("Vector__XXX");
+                            }
                             for (int i = 0; i < sig.Receivers.Count; i++)
                             {
                                 string item = sig.Receivers[i].Trim();

@@ -20,6 +20,10 @@ namespace DalnoBex.StdLib
         }
         public string Name;
         public int Multiplexer;
+        /// <summary>
+        /// True for a multiplexed signal (mN), whose index Multiplexer holds, also for m0
+        /// </summary>
+        public bool IsMultiplexed;
         public uint StartBit;
         public uint SignalSize;
         public ByteOrderT ByteOrder;
@@ -188,6 +192,7 @@ namespace DalnoBex.StdLib
         {
             Name = "";
             Multiplexer = 0;
+            IsMultiplexed = false;
             StartBit = 0;
             SignalSize = 0;
             ByteOrder = ByteOrderT.LITTLE_ENDIAN;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using DalnoBex.StdLib;
@@ -9,10 +10,24 @@ namespace CANCfgLib.Tests
 {
     public class DbcTests
     {
+        private static T WithCulture<T>(string name, Func<T> run)
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(name);
+            try
+            {
+                return run();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
         [Fact]
         public void ParsesMessagesAndSignals()
         {
-            DbcMessage[] msgs = DbcParser.ParseFile("Data/engine.dbc");
+            DbcMessage[] msgs = WithCulture("de-DE", () => DbcParser.ParseFile("Data/engine.dbc"));
 
             Assert.Equal(2, msgs.Length);
             DbcMessage engine = msgs[0];
@@ -35,6 +50,9 @@ namespace CANCfgLib.Tests
             Assert.Equal("ExtStatus", ext.Name);
             Assert.Equal(-1, ext.SignalDict["Mode"].Multiplexer);
             Assert.Equal(1, ext.SignalDict["Value"].Multiplexer);
+            DbcSignal level = ext.SignalDict["Level"];
+            Assert.Equal((0, true, 1.0, 255.0), (level.Multiplexer, level.IsMultiplexed, level.Factor, level.Max));
+            Assert.False(engine.SignalDict["Temp"].IsMultiplexed);
             Assert.Equal(DbcSignal.ByteOrderT.BIG_ENDIAN, ext.SignalDict["Value"].ByteOrder);
             Assert.Equal(new Dictionary<long, string> { { 0, "Off" }, { 1, "Run" }, { 2, "Fault" } }, ext.SignalDict["Mode"].ValueTable);
         }
@@ -45,14 +63,18 @@ namespace CANCfgLib.Tests
             DbcMessage[] msgs = DbcParser.ParseFile("Data/engine.dbc");
             string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "out.dbc");
 
-            Assert.True(DbcParser.WriteFile(file, msgs));
+            Assert.True(WithCulture("de-DE", () => DbcParser.WriteFile(file, msgs)));
             DbcMessage[] back = DbcParser.ParseFile(file);
 
             Assert.Equal(msgs.Select(m => (m.Id, m.Name, m.Length, m.Transmitter, m.Comment)),
                 back.Select(m => (m.Id, m.Name, m.Length, m.Transmitter, m.Comment)));
-            Func<DbcSignal, string> describe = s => string.Join("|", s.Name, s.Multiplexer, s.StartBit, s.SignalSize, s.ByteOrder, s.ValueType,
+            Func<DbcSignal, string> describe = s => string.Join("|", s.Name, s.Multiplexer, s.IsMultiplexed, s.StartBit, s.SignalSize, s.ByteOrder, s.ValueType,
                 s.Factor, s.Offset, s.Min, s.Max, s.Unit, s.Comment, string.Join(",", s.Receivers), string.Join(",", s.ValueTable));
             Assert.Equal(msgs.SelectMany(m => m.Signals).Select(describe), back.SelectMany(m => m.Signals).Select(describe));
+
+            msgs[0].SignalDict["Ratio"].Receivers.Clear();
+            Assert.True(DbcParser.WriteFile(file, msgs));
+            Assert.Equal(new[] { "Vector__XXX" }, DbcParser.ParseFile(file)[0].SignalDict["Ratio"].Receivers);
         }
 
         [Fact]
