@@ -131,11 +131,12 @@ namespace DalnoBex.StdLib
                     {
                         for (int j = 0; j < segment.Data.Count; j++)
                         {
-                            if ( segment.Address < start_addr)
+                            // 配列の範囲外のデータは飛ばす
+                            if ( (segment.Address + j < start_addr) || (segment.Address + j > end_addr) )
                             {
-                                break;
+                                continue;
                             }
-                            bin_array[segment.Address - start_addr + j] = segment.Data[j];
+                            bin_array[segment.Address + j - start_addr] = segment.Data[j];
                         }
                     }
                 }
@@ -229,7 +230,7 @@ namespace DalnoBex.StdLib
             Segments.Clear();
             try
             {
-                StreamReader input = new StreamReader(file_name);
+                using StreamReader input = new StreamReader(file_name);
                 bool error = false;
                 HexDataSegment recorded = null;
                 int line_no = 0;
@@ -367,6 +368,12 @@ namespace DalnoBex.StdLib
                                                             upper_addr = addr;
                                                             limit_addr = upper_addr;
                                                         }
+                                                        break;
+                                                    case 3: /* スタートセグメントアドレス (CS:IP) */
+                                                        EntryAddress = (UInt32)((((data[0] << 8) + data[1]) << 4) + (data[2] << 8) + data[3]);
+                                                        break;
+                                                    case 5: /* スタートリニアアドレス */
+                                                        EntryAddress = (UInt32)((data[0] << 24) + (data[1] << 16) + (data[2] << 8) + data[3]);
                                                         break;
                                                     default:
                                                         Trace.WriteLine("Parse error on line# " + line_no.ToString());

@@ -20,7 +20,7 @@ namespace CANCfgLib.Tests
         public void IntelHexGivesSegmentsImageAndDump()
         {
             string dir = Directory.CreateTempSubdirectory().FullName;
-            HexParser hex = Parse(dir, "test.hex", ":020000040001F9", ":0400000001020304F2", ":0400100005060708D2", ":00000001FF");
+            HexParser hex = Parse(dir, "test.hex", ":020000040001F9", ":0400000001020304F2", ":0400100005060708D2", ":0400000500010010E6", ":00000001FF");
 
             Assert.Equal(new uint[] { 0x10000, 0x10010 }, hex.Segments.Select(s => s.Address));
             Assert.Equal(new byte[] { 1, 2, 3, 4 }, hex.Segments[0].Data);
@@ -28,6 +28,8 @@ namespace CANCfgLib.Tests
             Assert.Equal(0x14, image.Length);
             Assert.Equal(new byte[] { 4, 0xFF }, image[3..5]);
             Assert.Equal(new byte[] { 0xFF, 5 }, image[15..17]);
+            Assert.Equal(new byte[] { 3, 4 }.Concat(Enumerable.Repeat((byte)0xFF, 12)).Concat(new byte[] { 5, 6 }), hex.GetBinArray(0x10002, 0x10011, 0xFF));
+            Assert.Equal(0x10010u, hex.EntryAddress);
 
             Assert.Equal(0x14, hex.WriteBinFile(Path.Combine(dir, "test.bin")));
             Assert.Equal(hex.GetBinArray(), File.ReadAllBytes(Path.Combine(dir, "test.bin")));
