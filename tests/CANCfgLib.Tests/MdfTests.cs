@@ -261,7 +261,7 @@ namespace CANCfgLib.Tests
         }
 
         [Fact]
-        public void GroupsWithoutRecordDataReadNoRecords()
+        public async Task GroupsWithoutRecordDataReadNoRecords()
         {
             // Group 1 has no records and group 2 records of no bytes; group 3 has one record
             string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "empty.mdf");
@@ -286,7 +286,9 @@ namespace CANCfgLib.Tests
             }
 
             MdfFile mdf = new MdfFile();
-            Assert.True(Task.Run(() => mdf.Read(file)).Wait(20000));
+            Task<bool> read = Task.Run(() => mdf.Read(file));
+            Assert.Same(read, await Task.WhenAny(read, Task.Delay(20000)));
+            Assert.True(await read);
             Assert.Equal(new[] { 0, 0, 1 }, mdf.HdBlock.DGBlocks.Select(dg => dg.CgBlocks[0].DataPos.Count));
             Assert.Equal(numbers, mdf.HdBlock.DGBlocks.Select(dg => dg.CgBlocks[0].RecordNumber));
             mdf.Reset();
