@@ -87,7 +87,6 @@ namespace DalnoBex.StdLib
                 // still runs.
                 if (data.Values.Count == 9)
                 {
-                    result = true;
                     Name = data.Values[0].ToString();
                     LongIdentifier = data.Values[1].ToString();
                     // An unknown type name makes the result false.

@@ -486,8 +486,9 @@ namespace DalnoBex.StdLib
                 RecordIDsNumber = BitConverter.ToUInt16(buffer, 22);
 
                 // Read data; a group without record data has none to read
-                if (0 != GetRecordDataSize())
-                    ParseData(fs, GetRecordDataSize(), progress);
+                UInt32 size = GetRecordDataSize();
+                if (0 != size)
+                    ParseData(fs, size, progress);
             }
             return buffer;
         }

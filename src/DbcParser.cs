@@ -68,8 +68,8 @@ namespace DalnoBex.StdLib
                         DbcSignal sig = new DbcSignal();
                         sig.Name = sig_match.Groups[1].Value;
                         string multiplexer_str = sig_match.Groups[2].Value.Trim();
-                        // Zero means plain signal, -1 the multiplexer switch, and a value marked
-                        // IsMultiplexed the multiplexed index, so "m0" reads back as 0 and marked.
+                        // Zero means plain signal and -1 the multiplexer switch; an "mN" signal is
+                        // marked IsMultiplexed with N as its index, so "m0" differs from a plain one.
                         if (string.IsNullOrWhiteSpace(multiplexer_str))
                         {
                             sig.Multiplexer = 0;
@@ -323,8 +323,8 @@ namespace DalnoBex.StdLib
                         foreach (DbcSignal sig in msg.Signals)
                         {
                             string multiplexer_str;
-                            // Inverse of the parse mapping: negative writes M, zero not marked
-                            // IsMultiplexed nothing, else mN.
+                            // Inverse of the parse mapping: negative writes M, zero without
+                            // IsMultiplexed nothing, anything else mN.
                             if (sig.Multiplexer < 0)
                             {
                                 multiplexer_str = "M";

@@ -110,7 +110,7 @@ namespace CANCfgLib.Tests
             Assert.Equal(2, dg.CgBlocks.Count);
             CGBlock cg1 = dg.CgBlocks[0];
             CGBlock cg2 = dg.CgBlocks[1];
-            Assert.Equal(new[] { "Msg1", "Msg2" }, new[] { cg1.CnBlocks[1].SignalName.TrimEnd('\0'), cg2.CnBlocks[0].SignalName.TrimEnd('\0') });
+            Assert.Equal(new[] { "Msg1", "Msg2" }, new[] { cg1.CnBlocks[1].SignalName, cg2.CnBlocks[0].SignalName });
             Assert.Equal(CCBlock.ConvsionType.LINEAR, cg1.CnBlocks[0].Conversion.ConvType);
             Assert.Equal(0.001, BitConverter.ToDouble(cg1.CnBlocks[0].Conversion.ConvData, 8));
             Assert.Equal(0x13, cg2.CnBlocks[0].SrcDependingExt.ExtType);
