@@ -24,13 +24,13 @@ namespace DalnoBex.StdLib
 		/// </summary>
 		public bool TryParse(Asap2Data data)
 		{
-			bool redValue = false;
+			bool ret = false;
 			if (data != null && data.Name.Equals("IF_DATA") && data.Data.Count > 0) {
-				redValue = true;
+				ret = true;
 				this.Name = data.Data[0].Name;
 				this.Data = data;
 			}
-			return redValue;
+			return ret;
 		}
 
 
@@ -42,39 +42,39 @@ namespace DalnoBex.StdLib
 		{
 			// Returns null unless a single TP_BLOB with exactly six values is found; SOURCE and
 			// RASTER entries alone do not make the result valid.
-			Asap2IfDataCCP redValue = new Asap2IfDataCCP();
+			Asap2IfDataCCP ifDataCCP = new Asap2IfDataCCP();
 			bool result = false;
 			if (this.Name.Equals("ASAP1B_CCP")) {
 				List<Asap2Data> list = this.Data.GetDataList("TP_BLOB");
 				if (list.Count == 1 && list[0].Values.Count == 6) {
 					result = true;
-					redValue.CcpVersion = list[0].Values[0].ToUInt32();
-					redValue.BlobVersion = list[0].Values[1].ToUInt32();
-					redValue.CanTxId = list[0].Values[2].ToUInt32();
-					redValue.CanRxId = list[0].Values[3].ToUInt32();
-					redValue.StationAddress = list[0].Values[4].ToUInt32();
+					ifDataCCP.CcpVersion = list[0].Values[0].ToUInt32();
+					ifDataCCP.BlobVersion = list[0].Values[1].ToUInt32();
+					ifDataCCP.CanTxId = list[0].Values[2].ToUInt32();
+					ifDataCCP.CanRxId = list[0].Values[3].ToUInt32();
+					ifDataCCP.StationAddress = list[0].Values[4].ToUInt32();
 					// The byte order may be written as a number or as an enum name; numeric tokens
 					// are cast through a byte, so values above 255 wrap.
 					if (list[0].Values[5].Type == TokenType.INT || list[0].Values[5].Type == TokenType.HEX || list[0].Values[5].Type == TokenType.FLOAT) {
-						redValue.ByteOrder = (Asap2ByteOrder)((byte)list[0].Values[5].ToUInt32());
+						ifDataCCP.ByteOrder = (Asap2ByteOrder)((byte)list[0].Values[5].ToUInt32());
 					} else {
 						// Enum.Parse throws on a name that is not an Asap2ByteOrder member, so an
 						// unknown word ends the whole conversion with an exception.
-						redValue.ByteOrder = (Asap2ByteOrder)Enum.Parse(typeof(Asap2ByteOrder), list[0].Values[5].ToString());
+						ifDataCCP.ByteOrder = (Asap2ByteOrder)Enum.Parse(typeof(Asap2ByteOrder), list[0].Values[5].ToString());
 					}
 					// Unknown child keywords are ignored, and a repeated keyword overwrites the
 					// earlier value.
 					foreach (Asap2Data data in list[0].Data) {
 						if (data.Name.Equals("BAUDRATE")) {
-							redValue.BAUDRATE = data.Values[0].ToUInt32();
+							ifDataCCP.BAUDRATE = data.Values[0].ToUInt32();
 						} else if (data.Name.Equals("SAMPLE_POINT")) {
-							redValue.SAMPLE_POINT = data.Values[0].ToUInt32();
+							ifDataCCP.SAMPLE_POINT = data.Values[0].ToUInt32();
 						} else if (data.Name.Equals("SAMPLE_RATE")) {
-							redValue.SAMPLE_RATE = data.Values[0].ToUInt32();
+							ifDataCCP.SAMPLE_RATE = data.Values[0].ToUInt32();
 						} else if (data.Name.Equals("BTL_CYCLES")) {
-							redValue.BTL_CYCLES = data.Values[0].ToUInt32();
+							ifDataCCP.BTL_CYCLES = data.Values[0].ToUInt32();
 						} else if (data.Name.Equals("SJW")) {
-							redValue.SJW = data.Values[0].ToUInt32();
+							ifDataCCP.SJW = data.Values[0].ToUInt32();
 						}
 					}
 				}
@@ -107,8 +107,8 @@ namespace DalnoBex.StdLib
 						}
 						// The first SOURCE per DAQ number wins; later duplicates are dropped
 						// silently.
-						if (!redValue.Sources.ContainsKey(source.DAQNumber)) {
-							redValue.Sources.Add(source.DAQNumber, source);
+						if (!ifDataCCP.Sources.ContainsKey(source.DAQNumber)) {
+							ifDataCCP.Sources.Add(source.DAQNumber, source);
 						}
 					}
 				}
@@ -125,7 +125,7 @@ namespace DalnoBex.StdLib
 						// A duplicate event number makes Add throw; the exception is only traced,
 						// so the first RASTER for that event is kept.
 						try {
-							redValue.Rasters.Add(raster.EventNumber, raster);
+							ifDataCCP.Rasters.Add(raster.EventNumber, raster);
 						} catch (Exception ex) {
 							System.Diagnostics.Trace.WriteLine(ex.ToString());
 						}
@@ -134,9 +134,9 @@ namespace DalnoBex.StdLib
 			}
 
 			if (!result) {
-				redValue = null;
+				ifDataCCP = null;
 			}
-			return redValue;
+			return ifDataCCP;
 		}
 
 		/// <summary>

@@ -39,7 +39,7 @@ namespace DalnoBex.StdLib
 		/// </summary>
 		public bool TryParse(Asap2Data data)
 		{
-			bool redValue = false;
+			bool ret = false;
 			if (data != null && data.Name.Equals("MOD_COMMON")) {
 				this.Comment = "";
 				BYTE_ORDER = Asap2ByteOrder.LITTLE_ENDIAN;
@@ -76,10 +76,10 @@ namespace DalnoBex.StdLib
 						Enum.TryParse<Mode>(d.Values[0].ToString(), out this.DEPOSIT);
 					}
 				}
-				redValue = true;
+				ret = true;
 			}
 
-			return redValue;
+			return ret;
 		}
 		public enum Mode
 		{
