@@ -479,23 +479,18 @@ namespace DalnoBex.StdLib
             {
                 if (IFData.ContainsKey("XCP") || IFData.ContainsKey("XCPplus"))
                 {
-                    var ProtocolType = Asap2ProtocolType.XCP;
-                    ProtocolType = Asap2ProtocolType.XCP;
-                    rtn.Add(ProtocolType);
+                    rtn.Add(Asap2ProtocolType.XCP);
                 }
 
                 if (IFData.ContainsKey("ASAP1B_CCP"))
                 {
-                    var ProtocolType = Asap2ProtocolType.CCP;
-                    ProtocolType = Asap2ProtocolType.CCP;
-                    rtn.Add(ProtocolType);
+                    rtn.Add(Asap2ProtocolType.CCP);
                 }
             }
 
             if (rtn.Count == 0)
             {
-                var ProtocolType = Asap2ProtocolType.Unknown;
-                rtn.Add(ProtocolType);
+                rtn.Add(Asap2ProtocolType.Unknown);
             }
 
             return rtn;
@@ -620,7 +615,7 @@ namespace DalnoBex.StdLib
                     rtn = 0;
                     for (; rtn < ElementSize * 8; rtn++)
                     {
-                        if ((BIT_MASK & (Int64)(1 << rtn)) != 0)
+                        if ((BIT_MASK & (1 << rtn)) != 0)
                         {
                             break;
                         }
@@ -644,7 +639,7 @@ namespace DalnoBex.StdLib
                 {
                     for (int i = 0; i < ElementSize * 8; i++)
                     {
-                        if ((BIT_MASK & (Int64)(1L << i)) != 0)
+                        if ((BIT_MASK & (1L << i)) != 0)
                         {
                             rtn = rtn + 1;
                         }
