@@ -58,7 +58,7 @@ namespace DalnoBex.StdLib
                             foreach (var pos in cg.DataPos)
                             {
                                 byte[] record = new byte[cg.RecordDataSize];
-                                input.Seek((long)pos + id_size, SeekOrigin.Begin);
+                                input.Seek(pos + id_size, SeekOrigin.Begin);
                                 input.ReadExactly(record, 0, record.Length);
 
                                 double time = GetTime(time_cn, record);

@@ -80,7 +80,7 @@ namespace DalnoBex.StdLib
 
                 if (null != in_accessor)
                 {
-                    out_fs.Seek((long)DataPosition, SeekOrigin.Begin);
+                    out_fs.Seek(DataPosition, SeekOrigin.Begin);
 
                     if (IdExtension == 1)
                     {
@@ -110,7 +110,7 @@ namespace DalnoBex.StdLib
                                 for (int j = 0; j < cg.DataPos.Count; j++)
                                 {
                                     byte[] temp = new byte[cg.RecordDataSize + 4];
-                                    in_accessor.ReadArray<byte>((long)cg.DataPos[j], temp, 0, temp.Length);
+                                    in_accessor.ReadArray<byte>(cg.DataPos[j], temp, 0, temp.Length);
                                     cg.DataPos[j] = (uint)out_fs.Position;
                                     out_fs.Write(temp, 0, temp.Length);
                                     n += temp.Length;
@@ -131,7 +131,7 @@ namespace DalnoBex.StdLib
                             for (int j = 0; j < cg.DataPos.Count; j++)
                             {
                                 byte[] temp = new byte[RecordIDsNumber + cg.RecordDataSize];
-                                in_accessor.ReadArray<byte>((long)cg.DataPos[j], temp, 0, temp.Length);
+                                in_accessor.ReadArray<byte>(cg.DataPos[j], temp, 0, temp.Length);
                                 cg.DataPos[j] = (uint)out_fs.Position;
                                 out_fs.Write(temp, 0, temp.Length);
                                 n += temp.Length;
@@ -205,7 +205,7 @@ namespace DalnoBex.StdLib
             pos = DataPosition;
             if ((null != accessor) && (pos < accessor.Capacity))
             {
-                if ((len == 0) || (len > (accessor.Capacity - (long)pos)))
+                if ((len == 0) || (len > (accessor.Capacity - pos)))
                     len = (UInt32)accessor.Capacity - pos;
                 if (IdExtension == 1)
                 {
@@ -213,18 +213,18 @@ namespace DalnoBex.StdLib
                     byte[] id = new byte[2];
                     while ((tempPos - pos) < len)
                     {
-                        accessor.ReadArray<byte>((long)tempPos, id, 0, id.Length);
+                        accessor.ReadArray<byte>(tempPos, id, 0, id.Length);
                         i = BitConverter.ToUInt16(id, 0);
 
                         cg = GetCG(i);
                         if (null != cg)
                         {
-                            byte[] record = new byte[(int)(cg.RecordDataSize + 2)];
+                            byte[] record = new byte[cg.RecordDataSize + 2];
                             accessor.ReadArray<byte>((long)tempPos + 2, record, 0, record.Length);
-                            UInt16 checksum = (ushort)((UInt16)id[0] + id[1]);
+                            UInt16 checksum = (ushort)(id[0] + id[1]);
                             UInt16 expect_checkum = BitConverter.ToUInt16(record, record.Length - 2);
                             for (int j = 0; j < record.Length - 2; j++)
-                                checksum = (ushort)(checksum + (ushort)record[j]);
+                                checksum = (ushort)(checksum + record[j]);
                             if (checksum == expect_checkum)
                             {
                                 result = true;
@@ -257,7 +257,7 @@ namespace DalnoBex.StdLib
                     byte[] id = new byte[2];
                     while ((tempPos - pos) < len)
                     {
-                        accessor.ReadArray<byte>((long)tempPos, id, 0, id.Length);
+                        accessor.ReadArray<byte>(tempPos, id, 0, id.Length);
                         i = BitConverter.ToUInt16(id, 0);
                         cg = GetCG(i);
                         if (null != cg)
@@ -307,7 +307,7 @@ namespace DalnoBex.StdLib
                                 uint tempPos = pos;
                                 while ((tempPos - pos) < len)
                                 {
-                                    i = accessor.ReadByte((long)tempPos);
+                                    i = accessor.ReadByte(tempPos);
                                     cg = GetCG(i);
                                     if (null != cg)
                                     {
@@ -334,7 +334,7 @@ namespace DalnoBex.StdLib
                                 uint tempPos = pos;
                                 while ((tempPos - pos) < len)
                                 {
-                                    i = accessor.ReadByte((long)tempPos);
+                                    i = accessor.ReadByte(tempPos);
                                     cg = GetCG(i);
                                     if (null != cg)
                                     {
