@@ -90,7 +90,7 @@ namespace DalnoBex.StdLib
                 tmp = state[x];
                 state[x] = state[y];
                 state[y] = tmp;
-                j = (UInt16)(state[x] + state[y]) & 0xff;
+                j = (state[x] + state[y]) & 0xff;
 
                 /* 鍵のストリームを生成して入力データと XOR をとる */
                 buf[i] = (byte)( state[j] ^ input[i] );
@@ -122,10 +122,10 @@ namespace DalnoBex.StdLib
 
                 Array.Copy(BitConverter.GetBytes(file_crc), 0, state, 0, 4);
                 Array.Copy(BitConverter.GetBytes(fi.Length), 0, state, 4, 4);
-                Array.Copy(key, 0, state, 8, key.Length);
+                Array.Copy(key, 0, state, rc4_hlen, key.Length);
                 PrepareKey(state, 0);
 
-                bout.Write(state, 0, 8);
+                bout.Write(state, 0, (int)rc4_hlen);
 
                 byte[] buffer = bin.ReadBytes(1024 * 4);
 
@@ -163,13 +163,13 @@ namespace DalnoBex.StdLib
 
                 byte[] state = new byte[ rc4_hlen + key.Length ];
 
-                Array.Copy(bin.ReadBytes(8), 0, state, 0, rc4_hlen);
+                Array.Copy(bin.ReadBytes((int)rc4_hlen), 0, state, 0, rc4_hlen);
                 Array.Copy(key, 0, state, rc4_hlen, key.Length);
                 PrepareKey(state, 0);
 
                 uint file_crc = BitConverter.ToUInt32(state, 0);
 
-                if ((UInt32)(BitConverter.ToUInt32(state, 4) + rc4_hlen) == fi.Length)
+                if (BitConverter.ToUInt32(state, 4) + rc4_hlen == fi.Length)
                 {
                     uint crc_work = 0;
 
