@@ -140,8 +140,7 @@ namespace DalnoBex.StdLib
             // each pass scans the whole text again.
             if (msgs.Count > 0)
             {
-                Match match = null;
-                match = SigTypeRe.Match(str);
+                Match match = SigTypeRe.Match(str);
                 while (match.Success)
                 {
                     uint id = uint.Parse(match.Groups[1].Value);
@@ -283,7 +282,7 @@ namespace DalnoBex.StdLib
                 {
                     // Collects node names already written to the BU_ line so each appears once;
                     // the placeholder node is recorded but never listed.
-                    HashSet<string> HS = new HashSet<string>();
+                    HashSet<string> node_names = new HashSet<string>();
                     StringBuilder sb_file = new StringBuilder();
                     StringBuilder sb_body = new StringBuilder();
                     StringBuilder sb_val_tab = new StringBuilder();
@@ -298,13 +297,13 @@ namespace DalnoBex.StdLib
                         if (!string.IsNullOrWhiteSpace(transmitter))
                         {
                             transmitter = transmitter.Trim();
-                            if (!HS.Contains(transmitter))
+                            if (!node_names.Contains(transmitter))
                             {
                                 if (transmitter.CompareTo("Vector__XXX") != 0)
                                 {
                                     sb_file.Append(transmitter + " ");
                                 }
-                                HS.Add(transmitter);
+                                node_names.Add(transmitter);
                             }
                         }
                         else
@@ -362,13 +361,13 @@ namespace DalnoBex.StdLib
                             for (int i = 0; i < sig.Receivers.Count; i++)
                             {
                                 string item = sig.Receivers[i].Trim();
-                                if (!string.IsNullOrWhiteSpace(item) && !HS.Contains(item))
+                                if (!string.IsNullOrWhiteSpace(item) && !node_names.Contains(item))
                                 {
                                     if (item.CompareTo("Vector__XXX") != 0)
                                     {
                                         sb_file.Append(item + " ");
                                     }
-                                    HS.Add(item);
+                                    node_names.Add(item);
                                 }
                                 sb_body.Append(item);
                                 // Receivers are comma separated with no trailing comma.
