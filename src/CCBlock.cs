@@ -235,8 +235,6 @@ namespace DalnoBex.StdLib
                 ConvData = null;
                 BlockSize = 46;
                 Unit = "";
-                ConvType = ConvsionType.IDENTICAL;
-                ConvData = null;
                 SizeInfo = 0;
             }
         }

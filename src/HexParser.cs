@@ -365,7 +365,6 @@ namespace DalnoBex.StdLib
                                                                 continue;
                                                             }
                                                             upper_addr = addr;
-                                                            upper_addr = addr;
                                                             limit_addr = upper_addr;
                                                         }
                                                         break;
