@@ -176,8 +176,7 @@ namespace DalnoBex.StdLib
 	}
 
 	/// <summary>
-	/// XmlEnum sets the XML text for each member. CURVE and CUBOID both use "c", so reading "c"
-	/// from XML cannot tell which one was written.
+	/// XmlEnum sets the XML text for each member.
 	/// </summary>
 	[Serializable]
 	public enum Asap2DataType : byte
